@@ -101,10 +101,10 @@ internal sealed class ConnectWindow : Form {
     }
 
     private void AddButton(FlowLayoutPanel panel, string text, Action action) {
-        Button b = new Button { Text = text, AutoSize = true, Height = 34, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(32, 41, 35), Margin = new Padding(0, 0, 8, 0) };
-        b.FlatAppearance.BorderColor = Color.FromArgb(100, 120, 105);
-        b.Click += delegate { action(); };
-        panel.Controls.Add(b);
+        Button button = new Button { Text = text, AutoSize = true, Height = 34, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(32, 41, 35), Margin = new Padding(0, 0, 8, 0) };
+        button.FlatAppearance.BorderColor = Color.FromArgb(100, 120, 105);
+        button.Click += delegate { action(); };
+        panel.Controls.Add(button);
     }
 
     private void About() {
