@@ -186,7 +186,7 @@ internal sealed class ConnectWindow : Form {
                 };
             }
             core.Navigate((local ? Policy.Local : Policy.Cloud) + path);
-        } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) {
+        } catch (WebView2RuntimeNotFoundException) {
             body.Controls.Clear();
             Label download = new Label {Dock = DockStyle.Fill, Padding = new Padding(35), Text = "Microsoft Edge WebView2 Runtime is required. It is normally present on Windows 11.\n\nInstall Microsoft's Evergreen Runtime, then reopen ZalroNia Connect.\nhttps://developer.microsoft.com/microsoft-edge/webview2/", Font = new Font("Segoe UI", 15)};
             body.Controls.Add(download); status.Text = "WebView2 Runtime not installed. No app data was uploaded.";
@@ -199,8 +199,7 @@ internal sealed class ConnectWindow : Form {
         // The host is shown before launch and only Yes proceeds; a launch failure only updates the
         // status bar.
         if (!Policy.IsExternal(url)) return;
-        Uri u = new Uri(url);
-        if (MessageBox.Show(this, "Open this external website in your default browser?\n\n" + u.Host, "External website", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, "Open this external website in your default browser?\n\n" + new Uri(url).Host, "External website", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch { status.Text = "Could not open the external browser."; }
     }
