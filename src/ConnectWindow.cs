@@ -160,8 +160,8 @@ internal sealed class ConnectWindow : Form {
                     if (!Policy.IsDownload(uri, offline)) { e.Cancel = true; return; }
                     // The installer is not saved in place; the user is sent to the download page
                     // in the system browser instead.
-                    if (!offline && uri == "https://workspace.example/ZalroNia-Connect-Setup-1.0.0.exe") {
-                        e.Cancel = true; OpenExternal("https://workspace.example/connect/"); return;
+                    if (!offline && uri == Policy.Cloud + "/ZalroNia-Connect-Setup-1.0.0.exe") {
+                        e.Cancel = true; OpenExternal(Policy.Cloud + "/connect/"); return;
                     }
                     // The suggested name comes from the page, so it passes through DownloadName;
                     // CheckPathExists and OverwritePrompt leave the final path to the user.
